@@ -18,9 +18,9 @@ public partial class PhotoRecoveryWindow : Window
             Width = 20,
             Height = 20,
         };
-        // Binding paths are resolved against the DataContext at runtime, so a missing Icon, Title
-        // or Subtitle property leaves that part empty instead of failing the build.
-        icon.Bind(PathIcon.DataProperty, new Binding("Icon"));
+        // Binding paths are resolved against the SourceOption DataContext at runtime; the build does
+        // not check them.
+        icon.Bind(PathIcon.DataProperty, new Binding("IconData"));
 
         var badge = new Border
         {
@@ -45,7 +45,7 @@ public partial class PhotoRecoveryWindow : Window
         {
             FontSize = 12,
         };
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Details"));
         subtitle.Classes.Add("muted");
 
         var texts = new StackPanel
@@ -100,7 +100,7 @@ public partial class PhotoRecoveryWindow : Window
             ItemsPanel = new FuncTemplate<Panel?>(BuildPhotoRowPanel),
             ItemTemplate = new FuncDataTemplate<PhotoItemVm>((_, _) => BuildPhotoTile()),
         };
-        row.Bind(ItemsControl.ItemsSourceProperty, new Binding("Photos"));
+        row.Bind(ItemsControl.ItemsSourceProperty, new Binding("Items"));
         return row;
     }
 

@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using BriroNor.Tools.PhotoRecovery.ViewModels;
 using BriroNor.UI.Views;
@@ -21,6 +23,10 @@ public partial class PhotoRecoveryWindow : Window
   public PhotoRecoveryWindow()
   {
     InitializeComponent();
+    SourceList.ItemTemplate = new FuncDataTemplate<SourceOption>((_, _) => BuildHeader());
+    TypeFilterBox.ItemTemplate = new FuncDataTemplate<TypeFilter>((_, _) => BuildLabel());
+    PhotoGrid.ItemsPanel = new FuncTemplate<Panel?>(BuildListPanel);
+    PhotoGrid.ItemTemplate = new FuncDataTemplate<PhotoRowVm>((_, _) => BuildPhotoRow());
     Closing += (_, _) => Vm.Shutdown();
     PhotoGrid.PropertyChanged += (_, e) =>
     {
@@ -33,6 +39,10 @@ public partial class PhotoRecoveryWindow : Window
         vm.SetGridWidth(PhotoGrid.Bounds.Width);
     };
   }
+
+  /// <summary>One photo tile: a fresh copy of the tile markup at each call.</summary>
+  private static Control BuildPhotoTile() => (Control)AvaloniaXamlLoader.Load(
+    new Uri("avares://PhotoRecovery/BriroNor/Tools/PhotoRecovery/Views/PhotoTile.axaml"));
 
   private async void OnChooseImageClick(object? sender, RoutedEventArgs e)
   {
