@@ -13,7 +13,7 @@ public sealed class PhotoScanner(ByteSource source, PhotoScanOptions options)
 
     // A small read-ahead window over the source, used while a photo is parsed.
     private readonly byte[] _buffer = new byte[64 << 10];
-    private long _bufferAt, _limit;
+    private long _bufferAt, _limit, _total;
     private int _bufferLength;
     private CancellationToken _ct;
 
@@ -22,7 +22,7 @@ public sealed class PhotoScanner(ByteSource source, PhotoScanOptions options)
     {
         _ct = ct;
         var block = new byte[BlockSize];
-        long total = source.Length, next = 0;
+        long total = _total = source.Length, next = 0;
         for (long pos = 0; pos < total;)
         {
             ct.ThrowIfCancellationRequested();
@@ -44,7 +44,7 @@ public sealed class PhotoScanner(ByteSource source, PhotoScanOptions options)
     private FoundPhoto? Parse(long at, ReadOnlySpan<byte> h)
     {
         if (h.Length < 16) return null;
-        _limit = Math.Min(source.Length, at + MaxPhoto);
+        _limit = Math.Min(_total, at + MaxPhoto);
         var photo = h switch
         {
             [0xFF, 0xD8, 0xFF, ..] => Jpeg(at),
