@@ -345,10 +345,10 @@ public sealed partial class PhotoRecoveryViewModel : ToolShellViewModel
         CurrentPreview = null;
         old?.Dispose();
         if (value is null || _thumbnails is null) return;
-        // The await lets Current move on; a preview that arrives for a photo no longer shown is
-        // disposed here instead of replacing the newer one.
+        // The await lets Current move on; a preview that arrives for a photo no longer shown, or
+        // for one whose preview an earlier load has already set, is disposed here.
         var preview = await _thumbnails.LoadPreviewAsync(value.Photo);
-        if (Current == value) CurrentPreview = preview;
+        if (Current == value && CurrentPreview is null) CurrentPreview = preview;
         else preview?.Dispose();
     }
 
