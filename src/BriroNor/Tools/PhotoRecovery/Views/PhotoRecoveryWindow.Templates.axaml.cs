@@ -63,8 +63,8 @@ public partial class PhotoRecoveryWindow : Window
         {
             ColumnDefinitions = new ColumnDefinitions
             {
-                new ColumnDefinition(new GridLength(0, GridUnitType.Auto)),
-                new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
+                new ColumnDefinition(GridLength.Auto),
+                new ColumnDefinition(GridLength.Star),
             },
             Margin = new Thickness(2, 4, 2, 4),
         };
