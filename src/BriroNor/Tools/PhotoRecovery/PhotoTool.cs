@@ -14,7 +14,7 @@ internal static class PhotoTool
         Id = "photo",
         Name = "Photo Recovery",
         Description = "Finds deleted and lost photos on hard disks, SSDs, USB drives and memory cards, also after formatting: JPEG, PNG, GIF, BMP, WEBP, HEIC, TIFF and camera RAW (CR2, CR3, NEF, ARW, DNG, RAF, ORF, RW2 and more). The drive is only read, never changed.",
-        DemoDescription = $"The demo shows every photo it finds and saves {25} of them, so you can check they open. The full version saves all.",
-        DemoShort = $"Each saves {25} photos.",
+        DemoDescription = "The demo shows every photo it finds and saves 25 of them, so you can check they open. The full version saves all.",
+        DemoShort = "Each saves 25 photos.",
     };
 }
