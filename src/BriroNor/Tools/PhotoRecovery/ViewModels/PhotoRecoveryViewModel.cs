@@ -58,8 +58,6 @@ public sealed partial class PhotoRecoveryViewModel : ToolShellViewModel
         });
     }
 
-    // ------------------------------------------------------------ step 1
-
     public ObservableCollection<SourceOption> Sources { get; } = [];
 
     [ObservableProperty]
@@ -124,8 +122,6 @@ public sealed partial class PhotoRecoveryViewModel : ToolShellViewModel
     }
 
     public string ScanTitle => SelectedSource?.Title ?? "";
-
-    // ------------------------------------------------------------ step 2
 
     [ObservableProperty] public partial double ScanPercent { get; set; }
     [ObservableProperty] public partial string ScanStatus { get; set; } = "";
@@ -256,8 +252,6 @@ public sealed partial class PhotoRecoveryViewModel : ToolShellViewModel
 
     [RelayCommand]
     private void StopScan() => _cts?.Cancel();
-
-    // ------------------------------------------------------ step 2: results
 
     public bool HasResults => _all.Count > 0;
 
@@ -390,8 +384,6 @@ public sealed partial class PhotoRecoveryViewModel : ToolShellViewModel
     }
 
     private bool HasSelection() => _all.Any(i => i.IsSelected);
-
-    // ------------------------------------------------------------ step 3
 
     [RelayCommand(CanExecute = nameof(HasSelection))]
     private void GoToSave()
